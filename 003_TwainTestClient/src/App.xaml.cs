@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace TwainTestClient
+{
+    public partial class App : Application
+    {
+    }
+}
