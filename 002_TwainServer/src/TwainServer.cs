@@ -42,7 +42,7 @@ namespace TwainServer
         public string GetTransferFolder(string twainSourceName)
         {
             var entryFolder = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
-            var transferFolder = Path.Combine(entryFolder, $"AcquiredImages\\{CleanFolderName(twainSourceName)}");
+            var transferFolder = Path.Combine(entryFolder, "AcquiredImages", CleanFolderName(twainSourceName));
             // Adds a trailing separator so that a prefix check cannot match a sibling such as
             // "AcquiredImagesX".
             var imagesRoot = Path.GetFullPath(Path.Combine(entryFolder, "AcquiredImages")).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
@@ -57,13 +57,13 @@ namespace TwainServer
 
         public TwainSourceStatus GetStatus(string twainSourceName)
         {
-            var status = TwainSourceStatus.Unavailable;
+            var status = TwainSourceStatus.Unknown;
             try
             {
                 // The return value is ignored; the availability check decides the status, and the
                 // source is closed even when opening throws.
                 _gdPictureImaging.TwainOpenSource(0, twainSourceName);
-                status = _gdPictureImaging.TwainIsAvailable() ? TwainSourceStatus.Available : TwainSourceStatus.Unavailable;
+                status = _gdPictureImaging.TwainIsAvailable() ? TwainSourceStatus.Ok : TwainSourceStatus.Unknown;
             }
             catch (Exception)
             {
@@ -190,7 +190,9 @@ namespace TwainServer
                 ShowActivated = false
             };
 
-            w.Loaded += (s, e) => (s as Window).Visibility = Visibility.Hidden;
+            // Captures w, so this handler is kept apart from the class's other lambdas, which then
+            // run without WPF (under Mono, for one).
+            w.Loaded += (s, e) => w.Visibility = Visibility.Hidden;
 
             // Owned by the caller's window so that scanner dialogs sit over the parent
             // application.
