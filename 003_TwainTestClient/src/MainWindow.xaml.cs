@@ -1,4 +1,5 @@
 using System.Windows;
+using System.Windows.Controls;
 
 namespace TwainTestClient
 {
@@ -13,6 +14,14 @@ namespace TwainTestClient
             // loads.
             this.DataContext = new MainWindowViewModel();
             InitializeComponent();
+        }
+
+        /// <summary>
+        /// Runs the view model's command for the chosen source, which lists that source's files.
+        /// </summary>
+        private void TwainSources_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            ((MainWindowViewModel)this.DataContext).SelectedTwainSourceChangedCommand.Execute(null);
         }
     }
     
