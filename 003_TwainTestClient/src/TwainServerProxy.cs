@@ -46,9 +46,9 @@ namespace TwainTestClient
             }
             catch (Exception ex)
             {
-                // Any failure is logged and reported as NoSource instead of being thrown.
+                // Any failure is logged and reported as Unknown instead of being thrown.
                 _logger.Error(string.Format("Get state of TWAIN source '{0}' failed.", twainSourceName), ex);
-                return TwainSourceStatus.NoSource;
+                return TwainSourceStatus.Unknown;
             }
         }
 
