@@ -79,7 +79,9 @@ namespace TwainTests
             var error = Assert.Throws<Exception>(() => _facade.Acquire("Camera", IntPtr.Zero, new AcquisitionOptions()));
 
             Assert.Contains("'Camera'", error.Message);
-            Assert.Equal(1, _finishedCalls);
+            // With a modal UI the scan runs on its own thread; its failure still reaches the caller.
+            Assert.ThrowsAny<Exception>(() => _facade.Acquire("Camera", IntPtr.Zero, new AcquisitionOptions { ModalUI = true }));
+            Assert.Equal(2, _finishedCalls);
             Assert.False(_facade.IsAcquiring);
         }
 

@@ -3,6 +3,7 @@ using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Windows;
 using System.Windows.Interop;
 using GdPicture10;
@@ -141,11 +142,25 @@ namespace TwainServer
             // its own STA thread with a hidden window, and this call blocks until it ends.
             if (acquisitionOptions.ModalUI)
             {
-                var th = new System.Threading.Thread(() => scanAction(GetHiddenWindowHandle(windowHandle)));
+                // A failure on the scan thread is kept and thrown again here, as one left unhandled
+                // on that thread would end the server process instead of reaching the caller.
+                ExceptionDispatchInfo scanError = null;
+                var th = new System.Threading.Thread(() =>
+                {
+                    try
+                    {
+                        scanAction(GetHiddenWindowHandle(windowHandle));
+                    }
+                    catch (Exception ex)
+                    {
+                        scanError = ExceptionDispatchInfo.Capture(ex);
+                    }
+                });
                 th.SetApartmentState(System.Threading.ApartmentState.STA);
 
                 th.Start();
                 th.Join();
+                scanError?.Throw();
             }
             else
             {

@@ -72,6 +72,7 @@ namespace TwainTestClient
         /// </summary>
         private T Invoke<T>(Func<ITwainServer, T> del, bool useDeviceLock = true)
         {
+            ChannelFactory<ITwainServer> channel = null;
             try
             {
                 if (useDeviceLock)
@@ -80,7 +81,7 @@ namespace TwainTestClient
                 string subProcEndpointSuffix;
 
                 StartProcess(out subProcEndpointSuffix);
-                var channel = new ChannelFactory<ITwainServer>(CreateServiceEndpoint<ITwainServer>(subProcEndpointSuffix));
+                channel = new ChannelFactory<ITwainServer>(CreateServiceEndpoint<ITwainServer>(subProcEndpointSuffix));
                 var proxy = channel.CreateChannel();
 
                 var result = del(proxy);
@@ -93,6 +94,10 @@ namespace TwainTestClient
             {
                 if (useDeviceLock)
                     Monitor.Exit(_perDeviceLock);
+
+                // Abort does nothing after a successful Close, and releases the factory when the
+                // call threw.
+                channel?.Abort();
             }
         }
 
@@ -155,6 +160,11 @@ namespace TwainTestClient
             // Only the exact line "started" within the timeout counts as ready. Anything else
             // throws.
             var started = evt.WaitOne(Constants.ChildProcessStartupTimeout);
+
+            // A child that did not signal its start is stopped, so it is not left running with no
+            // reference.
+            if ((!started || childProcessSignal != "started") && !proc.HasExited)
+                proc.Kill();
 
             if (!started)
                 throw new Exception("The twain child process did not start.");
