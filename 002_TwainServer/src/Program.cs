@@ -143,7 +143,7 @@ namespace TwainServer
 
             // The parent reads this line on standard output as the signal that the endpoint is
             // open, so it must follow Open.
-            Console.WriteLine("started");
+            Console.WriteLine(Constants.ProcessStartedIndicator);
 
             Logger.Info("Twain server process started up (host opened, indication signal sent to the parent process).");
             // Blocks until a service call finishes or the watchdog decides the parent is gone.

@@ -163,13 +163,13 @@ namespace TwainTestClient
 
             // A child that did not signal its start is stopped, so it is not left running with no
             // reference.
-            if ((!started || childProcessSignal != "started") && !proc.HasExited)
+            if ((!started || childProcessSignal != Twain.Contracts.Constants.ProcessStartedIndicator) && !proc.HasExited)
                 proc.Kill();
 
             if (!started)
                 throw new Exception("The twain child process did not start.");
 
-            if (childProcessSignal != "started")
+            if (childProcessSignal != Twain.Contracts.Constants.ProcessStartedIndicator)
                 throw new Exception("The twain child process signal was unexpected: " + childProcessSignal);
         }
     }
