@@ -72,7 +72,7 @@ namespace TwainTestClient
         /// </summary>
         private T Invoke<T>(Func<ITwainServer, T> del, bool useDeviceLock = true)
         {
-            ChannelFactory<ITwainServer> channel = null;
+            ChannelFactory<ITwainServer> channelFactory = null;
             try
             {
                 if (useDeviceLock)
@@ -81,12 +81,12 @@ namespace TwainTestClient
                 string subProcEndpointSuffix;
 
                 StartProcess(out subProcEndpointSuffix);
-                channel = new ChannelFactory<ITwainServer>(CreateServiceEndpoint<ITwainServer>(subProcEndpointSuffix));
-                var proxy = channel.CreateChannel();
+                channelFactory = new ChannelFactory<ITwainServer>(CreateServiceEndpoint<ITwainServer>(subProcEndpointSuffix));
+                var proxy = channelFactory.CreateChannel();
 
                 var result = del(proxy);
 
-                channel.Close();
+                channelFactory.Close();
 
                 return result;
             }
@@ -97,7 +97,7 @@ namespace TwainTestClient
 
                 // Abort does nothing after a successful Close, and releases the factory when the
                 // call threw.
-                channel?.Abort();
+                channelFactory?.Abort();
             }
         }
 
