@@ -213,7 +213,7 @@ namespace TwainServer
             // application.
             var windowHelper = new WindowInteropHelper(w) { Owner = parentWindowHandle };
             w.Show();
-            return new WindowInteropHelper(w).Handle;
+            return windowHelper.Handle;
         }
     }
 }

@@ -48,8 +48,7 @@ namespace TwainServer
                     // Read by the watchdog in Program to delay shutdown while a scan is in
                     // progress.
                     IsAcquiring = true;
-                    var result = _implementation.Acquire(twainSourceName, windowHandle, acquisitionOptions);
-                    return result;
+                    return _implementation.Acquire(twainSourceName, windowHandle, acquisitionOptions);
                 }
                 catch (TwainSourceInRescueException ex)
                 {

@@ -51,8 +51,7 @@ namespace TwainTestClient
             // disabled.
             if (!CanExecute(parameter))
             {
-                var error = "The command is not valid for execution, check the CanExecute method before attempting to execute.";
-                throw new InvalidOperationException(error);
+                throw new InvalidOperationException("The command is not valid for execution, check the CanExecute method before attempting to execute.");
             }
             _executionAction(parameter);
         }
